@@ -266,9 +266,9 @@ namespace Msm7kClockGui
 					return;
 				}
 			}
-			catch (MissingMethodException)
+			catch (DllNotFoundException)
 			{
-				// A missing native DLL surfaces as MissingMethodException on the first call, so
+				// A missing native DLL surfaces as DllNotFoundException on the first call, so
 				// this is the only place that catches it.
 				MessageBox.Show("Could not find Msm7kClockLib.dll. Exiting.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
 				this.Close();
