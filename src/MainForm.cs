@@ -36,6 +36,8 @@ namespace Msm7kClockGui
 		private System.Windows.Forms.Button btn604;
 		private System.Windows.Forms.Label label2;
 		private System.Windows.Forms.Label label4;
+		private System.Windows.Forms.Button btnEnableScaling;
+		private System.Windows.Forms.Button btnDisableScaling;
 		/// <summary>
 		/// Set only while UpdateCpuFrequency writes the slider from the reported level, so
 		/// tbScale_ValueChanged does not send that value back to the library as a new setting.
@@ -79,6 +81,8 @@ namespace Msm7kClockGui
 			this.btn604 = new System.Windows.Forms.Button();
 			this.label2 = new System.Windows.Forms.Label();
 			this.label4 = new System.Windows.Forms.Label();
+			this.btnEnableScaling = new System.Windows.Forms.Button();
+			this.btnDisableScaling = new System.Windows.Forms.Button();
 			this.SuspendLayout();
 			//
 			// mainMenu1
@@ -215,13 +219,37 @@ namespace Msm7kClockGui
 			this.label4.Text = "Only works on AC power!";
 			this.label4.TextAlign = System.Drawing.ContentAlignment.TopCenter;
 			//
+			// btnEnableScaling
+			//
+			this.btnEnableScaling.BackColor = System.Drawing.Color.Gray;
+			this.btnEnableScaling.ForeColor = System.Drawing.Color.White;
+			this.btnEnableScaling.Location = new System.Drawing.Point(3, 271);
+			this.btnEnableScaling.Name = "btnEnableScaling";
+			this.btnEnableScaling.Size = new System.Drawing.Size(114, 34);
+			this.btnEnableScaling.TabIndex = 1;
+			this.btnEnableScaling.Text = "Enable scaling";
+			this.btnEnableScaling.Click += new System.EventHandler(this.btnEnableScaling_Click);
+			//
+			// btnDisableScaling
+			//
+			this.btnDisableScaling.BackColor = System.Drawing.Color.Gray;
+			this.btnDisableScaling.ForeColor = System.Drawing.Color.White;
+			this.btnDisableScaling.Location = new System.Drawing.Point(123, 271);
+			this.btnDisableScaling.Name = "btnDisableScaling";
+			this.btnDisableScaling.Size = new System.Drawing.Size(114, 34);
+			this.btnDisableScaling.TabIndex = 2;
+			this.btnDisableScaling.Text = "Disable scaling";
+			this.btnDisableScaling.Click += new System.EventHandler(this.btnDisableScaling_Click);
+			//
 			// MainForm
 			//
 			this.AutoScaleDimensions = new System.Drawing.SizeF(96F, 96F);
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
 			this.AutoScroll = true;
 			this.BackColor = System.Drawing.Color.Black;
-			this.ClientSize = new System.Drawing.Size(240, 268);
+			this.ClientSize = new System.Drawing.Size(240, 308);
+			this.Controls.Add(this.btnDisableScaling);
+			this.Controls.Add(this.btnEnableScaling);
 			this.Controls.Add(this.label4);
 			this.Controls.Add(this.label2);
 			this.Controls.Add(this.btn604);
@@ -414,6 +442,7 @@ namespace Msm7kClockGui
 
 		private void UpdateAutoScalingStatus()
 		{
+			tbScale.Enabled = !NativeMethods.IsFrequencyScalingEnabled();
 		}
 
         /// <summary>

@@ -36,6 +36,51 @@ namespace Msm7kClockGui.Tests
         }
 
         [Fact]
+        public void ScalingButtonsSwitchTheChipAndTheSlider()
+        {
+            FormDriver.SetChip(13, true);
+            using (MainForm form = FormDriver.Start())
+            {
+                TrackBar slider = FormDriver.Get<TrackBar>(form, "tbScale");
+                Assert.False(slider.Enabled);
+                FormDriver.Get<Button>(form, "btnDisableScaling").PerformClick();
+                Assert.True(slider.Enabled);
+                Assert.False((bool)FormDriver.Chip("IsFrequencyScalingEnabled"));
+                FormDriver.Get<Button>(form, "btnEnableScaling").PerformClick();
+                Assert.False(slider.Enabled);
+                Assert.True((bool)FormDriver.Chip("IsFrequencyScalingEnabled"));
+            }
+        }
+
+        [Fact]
+        public void SliderSetsTheLevelOnlyWhileScalingIsOff()
+        {
+            FormDriver.SetChip(13, false);
+            using (MainForm form = FormDriver.Start())
+            {
+                Label readout = FormDriver.Get<Label>(form, "lblCpuSpeed");
+                FormDriver.Get<TrackBar>(form, "tbScale").Value = 40;
+                Assert.Equal("780", readout.Text);
+                FormDriver.Get<Button>(form, "btnEnableScaling").PerformClick();
+                string box = FormDriver.CloseBox(FormDriver.Get<Button>(form, "btn604").PerformClick);
+                Assert.Equal(": Error setting performance level 31", box);
+                Assert.Equal("780", readout.Text);
+            }
+        }
+
+        [Fact]
+        public void Button604SetsLevel31()
+        {
+            FormDriver.SetChip(13, false);
+            using (MainForm form = FormDriver.Start())
+            {
+                FormDriver.Get<Button>(form, "btn604").PerformClick();
+                Assert.Equal(31, FormDriver.Get<TrackBar>(form, "tbScale").Value);
+                Assert.Equal("604.5", FormDriver.Get<Label>(form, "lblCpuSpeed").Text);
+            }
+        }
+
+        [Fact]
         public void AboutShowsTheAboutBox()
         {
             using (MainForm form = FormDriver.Start())
