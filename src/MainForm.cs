@@ -31,6 +31,7 @@ namespace Msm7kClockGui
 		private System.Windows.Forms.MenuItem menuAbout;
 		private System.Windows.Forms.Label lblBootStatus;
 		private System.Windows.Forms.MenuItem menuBoot;
+		private System.Windows.Forms.MenuItem menuStress;
 		private System.Windows.Forms.MenuItem menuItem5;
 		private System.Windows.Forms.Panel pnlBlinker;
 		private System.Windows.Forms.Button btn604;
@@ -43,6 +44,7 @@ namespace Msm7kClockGui
 		/// tbScale_ValueChanged does not send that value back to the library as a new setting.
 		/// </summary>
 		private bool _suppressFreqUpdate; // to suppress the freq change from setting the slider value
+		private StressThreads _stressThreads = new StressThreads();
 
 		protected override void Dispose( bool disposing )
 		{
@@ -67,6 +69,7 @@ namespace Msm7kClockGui
 			this.menuExit = new System.Windows.Forms.MenuItem();
 			this.menuItem2 = new System.Windows.Forms.MenuItem();
 			this.menuBoot = new System.Windows.Forms.MenuItem();
+			this.menuStress = new System.Windows.Forms.MenuItem();
 			this.menuItem5 = new System.Windows.Forms.MenuItem();
 			this.menuAbout = new System.Windows.Forms.MenuItem();
 			this.lblCpuSpeed = new System.Windows.Forms.Label();
@@ -98,6 +101,7 @@ namespace Msm7kClockGui
 			// menuItem2
 			//
 			this.menuItem2.MenuItems.Add(this.menuBoot);
+			this.menuItem2.MenuItems.Add(this.menuStress);
 			this.menuItem2.MenuItems.Add(this.menuItem5);
 			this.menuItem2.MenuItems.Add(this.menuAbout);
 			this.menuItem2.Text = "Menu";
@@ -106,6 +110,11 @@ namespace Msm7kClockGui
 			//
 			this.menuBoot.Text = "Apply speed at boot";
 			this.menuBoot.Click += new System.EventHandler(this.HandleMenuBootClick);
+			//
+			// menuStress
+			//
+			this.menuStress.Text = "Stress CPU";
+			this.menuStress.Click += new System.EventHandler(this.HandleMenuStressClick);
 			//
 			// menuItem5
 			//
@@ -397,6 +406,22 @@ namespace Msm7kClockGui
 							"from the CLK registers of the main MSM7k processor directly. " +
 							"Note that overclock is AT YOUR OWN RISK.\n\n" +
 							" - ZalvaLix", "About");
+		}
+
+		/// <summary>
+		/// Start or stop the stress threads
+		/// </summary>
+		private void HandleMenuStressClick(object sender, System.EventArgs e)
+		{
+			if (menuStress.Checked)
+			{
+				_stressThreads.Stop();
+			}
+			else
+			{
+				_stressThreads.Start();
+			}
+			menuStress.Checked = !menuStress.Checked;
 		}
 
 		private void MainForm_Closing(object sender, System.ComponentModel.CancelEventArgs e)

@@ -1,3 +1,5 @@
+using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
 using Xunit;
@@ -78,6 +80,29 @@ namespace Msm7kClockGui.Tests
                 Assert.Equal(31, FormDriver.Get<TrackBar>(form, "tbScale").Value);
                 Assert.Equal("604.5", FormDriver.Get<Label>(form, "lblCpuSpeed").Text);
             }
+        }
+
+        [Fact]
+        public void StressMenuStartsAndStopsTheLoad()
+        {
+            using (MainForm form = FormDriver.Start())
+            {
+                MenuItem stress = FormDriver.Get<MenuItem>(form, "menuStress");
+                stress.PerformClick();
+                Assert.True(stress.Checked);
+                Assert.True(CpuSecondsOverOneSecond() >= 0.5);
+                stress.PerformClick();
+                Assert.False(stress.Checked);
+                System.Threading.Thread.Sleep(200);
+                Assert.True(CpuSecondsOverOneSecond() < 0.2);
+            }
+        }
+
+        private static double CpuSecondsOverOneSecond()
+        {
+            TimeSpan before = Process.GetCurrentProcess().TotalProcessorTime;
+            System.Threading.Thread.Sleep(1000);
+            return (Process.GetCurrentProcess().TotalProcessorTime - before).TotalSeconds;
         }
 
         [Fact]
