@@ -546,7 +546,7 @@ namespace Msm7kClockGui
 		/// </summary>
 		private string GetStartupAppPath()
 		{
-			return Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase), "Msm7kAutoCpuSpeed.exe");
+			return Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Msm7kAutoCpuSpeed.exe");
 		}
 
 		/// <summary>
