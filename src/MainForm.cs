@@ -305,9 +305,11 @@ namespace Msm7kClockGui
 			}
 			catch (DllNotFoundException)
 			{
-				// A missing native DLL surfaces as DllNotFoundException on the first call, so
-				// this is the only place that catches it.
+				// A missing native DLL surfaces as DllNotFoundException on the first call; the
+				// Close below calls Deinitialize again in MainForm_Closing, which catches it too.
 				MessageBox.Show("Could not find Msm7kClockLib.dll. Exiting.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
+				// Mono's Form sets the menu again after this Load, on the window that Close destroyed
+				this.Menu = null;
 				this.Close();
 				return;
 			}
@@ -353,13 +355,12 @@ namespace Msm7kClockGui
 		{
 			uint speed = NativeMethods.GetFrequency();
 
-			// Close does not return here, so the rest of this method still runs once with speed 0
-			// after the error box.
 			if (speed == 0)
 			{
 				timerCpuFreq.Enabled = false;
 				MessageBox.Show("Error calculating the cpu frequency. Exiting.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
 				this.Close();
+				return;
 			}
 
 			// just divide by 1000, might be 3 or 4 digits
@@ -430,7 +431,14 @@ namespace Msm7kClockGui
 			timerCpuFreq.Enabled = false;
 
 			// deinitialize
-			NativeMethods.Deinitialize();
+			try
+			{
+				NativeMethods.Deinitialize();
+			}
+			catch (DllNotFoundException)
+			{
+				// the library was never found, so there is nothing to deinitialize
+			}
 		}
 
 		private void btnEnableScaling_Click(object sender, System.EventArgs e)
@@ -614,6 +622,7 @@ namespace Msm7kClockGui
 			RegistryKey keySoftware = Registry.LocalMachine.CreateSubKey(AppRegKey);
 			// Stored as DWORD so GetConfiguredForBootLevel reads it back as int.
 			keySoftware.SetValue("AutoPerformanceLevel", performanceLevel, RegistryValueKind.DWord);
+			keySoftware.Close();
 
 			// delete any previous shortcut
 			if (File.Exists(GetStartupShortcutPath()))
@@ -624,11 +633,7 @@ namespace Msm7kClockGui
 			}
 
 			// create shortcut in start up dir
-			NativeMethods.CreateShortcut(GetStartupShortcutPath(), GetStartupAppPath());
-
-			// Returns true whatever CreateShortcut reports, so the label refresh that follows is
-			// what shows a failed shortcut.
-			return true;
+			return NativeMethods.CreateShortcut(GetStartupShortcutPath(), GetStartupAppPath());
 		}
 
 		/// <summary>
@@ -641,6 +646,7 @@ namespace Msm7kClockGui
 			RegistryKey keySoftware = Registry.LocalMachine.CreateSubKey(AppRegKey);
 			// The false argument means an absent value is not an error.
 			keySoftware.DeleteValue("AutoPerformanceLevel", false);
+			keySoftware.Close();
 
 			// delete shortcut
 			if (File.Exists(GetStartupShortcutPath()))

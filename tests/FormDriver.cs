@@ -62,7 +62,7 @@ namespace Msm7kClockGui.Tests
             {
                 foreach (Form form in new ArrayList(Application.OpenForms))
                 {
-                    if (!(form is MainForm))
+                    if (form.GetType().Name != "MainForm")
                     {
                         box = form.Text + ": " + form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
                         form.Close();

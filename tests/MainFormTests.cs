@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
+using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -20,6 +22,22 @@ namespace Msm7kClockGui.Tests
                 Assert.Equal("253.5", FormDriver.Get<Label>(form, "lblCpuSpeed").Text);
                 Assert.True(FormDriver.Get<Timer>(form, "timerCpuFreq").Enabled);
             }
+        }
+
+        [Fact]
+        public void MissingLibraryShowsTheBoxAndCloses()
+        {
+            // The other tests' forms tick on; an initialised chip keeps them from showing boxes.
+            FormDriver.SetChip(13, true);
+            // A copy of the program whose clock library is mapped to a file that is not there.
+            string exe = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "Msm7kClockGui.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(exe));
+            File.Copy(typeof(MainForm).Assembly.Location, exe);
+            File.WriteAllText(exe + ".config", "<configuration><dllmap dll=\"Msm7kClockLib.dll\" target=\"libMissing.so\"/></configuration>");
+            Form form = (Form)Assembly.LoadFile(exe).CreateInstance("Msm7kClockGui.MainForm");
+            Assert.Equal("Error: Could not find Msm7kClockLib.dll. Exiting.", FormDriver.CloseBox(form.Show));
+            Assert.True(form.IsDisposed);
+            Directory.Delete(Path.GetDirectoryName(exe), true);
         }
 
         [Fact]
