@@ -308,8 +308,6 @@ namespace Msm7kClockGui
 				// A missing native DLL surfaces as DllNotFoundException on the first call; the
 				// Close below calls Deinitialize again in MainForm_Closing, which catches it too.
 				MessageBox.Show("Could not find Msm7kClockLib.dll. Exiting.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
-				// Mono's Form sets the menu again after this Load, on the window that Close destroyed
-				this.Menu = null;
 				this.Close();
 				return;
 			}
@@ -429,6 +427,9 @@ namespace Msm7kClockGui
 		{
 			// stop the timer
 			timerCpuFreq.Enabled = false;
+
+			// a Close in MainForm_Load would have Mono's Form set this menu again on the destroyed window
+			this.Menu = null;
 
 			// deinitialize
 			try
