@@ -25,10 +25,9 @@ namespace Msm7kClockGui.Properties {
         public static global::System.Resources.ResourceManager ResourceManager {
             get {
                 global::System.Resources.ResourceManager temp = _resMgr;
-                if ((object)(temp) == null) {
-                    global::System.Resources.ResourceManager temp2 = new global::System.Resources.ResourceManager("Msm7kClockGui.Properties.Resources", typeof(Resources).Assembly);
-                    _resMgr = temp2;
-                    temp = temp2;
+                if (temp == null) {
+                    temp = new global::System.Resources.ResourceManager("Msm7kClockGui.Properties.Resources", typeof(Resources).Assembly);
+                    _resMgr = temp;
                 }
                 return temp;
             }
