@@ -362,7 +362,7 @@ namespace Msm7kClockGui
 			}
 
 			// just divide by 1000, might be 3 or 4 digits
-			lblCpuSpeed.Text =  "" + Math.Round((double)((double)speed / 1000), 1);
+			lblCpuSpeed.Text =  "" + Math.Round((double)speed / 1000, 1);
 
 			// also update the track bar
 			if (tbScale.Enabled)
