@@ -587,7 +587,7 @@ namespace Msm7kClockGui
 
 			try
 			{
-				object key = keySoftware.GetValue("AutoPerformanceLevel");
+				object level = keySoftware.GetValue("AutoPerformanceLevel");
 				
 				// check for shortcut
 				if (!File.Exists(GetStartupShortcutPath()))
@@ -597,9 +597,9 @@ namespace Msm7kClockGui
 
 				// Only a DWORD value comes back as int; a value of another registry type is
 				// ignored.
-				if (key != null && key is int)
+				if (level != null && level is int)
 				{
-					return (int)key; // this should be our custom perf level
+					return (int)level; // this should be our custom perf level
 				}
 
 				// not configured
