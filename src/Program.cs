@@ -13,7 +13,7 @@ namespace Msm7kClockGui
         static void Main()
         {
 			// be higher priority than the stress threads
-			Thread.CurrentThread.Priority = ThreadPriority.Highest - 1;
+			Thread.CurrentThread.Priority = ThreadPriority.AboveNormal;
 
             Application.Run(new MainForm());
         }
